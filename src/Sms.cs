@@ -5,7 +5,7 @@ using App.Strings;
 using OBRIVIA.Exceptions;
 using OBRIVIA.Localization;
 using OBRIVIA.Objects;
-using OBRIVIA.Processing.ProcessManager;
+using OBRIVIA.Processing;
 using Newtonsoft.Json;
 using RestSharp;
 

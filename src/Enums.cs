@@ -1,0 +1,10 @@
+namespace OBRIVIA
+{
+    public class Enums
+    {
+        public class AbhRoutingWayType
+        {
+            public const string Remote = "2";
+        }
+    }
+}
