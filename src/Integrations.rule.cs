@@ -30,17 +30,16 @@ namespace OBRIVIA
                     if(Entity["RoutingWayTypeID"].ToString() == Enums.AbhRoutingWayType.Remote)
                     {
                         // Runs only after the insert succeeded, so the new row already counts: if
-                        // it has Submit_Srv_Flg set, no further update is made. Casting the result
-                        // to bool assumes a row comes back; with no row set the cast throws and
-                        // the catch reports it.
-                        if (!(bool)Entity.DataManager.GetValue("Select Top 1 Submit_Srv_Flg From AbhIntegrationSettings Where Submit_Srv_Flg = 1"))
+                        // it has Submit_Srv_Flg set, no further update is made. Only when no row
+                        // has the flag set does the query give nothing back.
+                        if (Entity.DataManager.GetValue("Select Top 1 Submit_Srv_Flg From AbhIntegrationSettings Where Submit_Srv_Flg = 1") == null)
                         {
                             // Turns the submit service on through the
                             // "Integration.Security.Submit" object so at least one setting enables
                             // it.
                             new EntityObject("AbhIntegrationSettings", "Integration.Security.Submit", Ret.ConfToken) { ["Submit_Srv_Flg"] = 1 }.Update();
                         }
-                        if (!(bool)Entity.DataManager.GetValue("Select Top 1 Retrieve_Srv_Flg From AbhIntegrationSettings Where Retrieve_Srv_Flg = 1"))
+                        if (Entity.DataManager.GetValue("Select Top 1 Retrieve_Srv_Flg From AbhIntegrationSettings Where Retrieve_Srv_Flg = 1") == null)
                         {
                             new EntityObject("AbhIntegrationSettings", "Integration.Security.Retrieval", Ret.ConfToken) { ["Retrieve_Srv_Flg"] = 1 }.Update();
                         }

@@ -39,12 +39,12 @@ namespace OBRIVIA
 
                 if (Entity.InsertProcess(Entity.TableName, ObjectSettings.eUpdateType.Standard))
                 {
-                    if (!(Boolean)Entity.DataManager.GetValue("select count(1) from customparameters where customparameter = 'ABH_SIGN_SERVER_URL'"))
+                    if ((int)Entity.DataManager.GetValue("select count(1) from customparameters where customparameter = 'ABH_SIGN_SERVER_URL'") == 0)
                     {
                         new EntityObject("customparameters", "ABH_SIGN_SERVER_URL", Ret.ConfToken) { ["value"] = 1 }.Update(true);
                     }
 
-                    if (!(Boolean)Entity.DataManager.GetValue("select count(1) from customparameters where customparameter = 'ABH_SIGN_URL'"))
+                    if ((int)Entity.DataManager.GetValue("select count(1) from customparameters where customparameter = 'ABH_SIGN_URL'") == 0)
                     {
                         new EntityObject("customparameters", "ABH_SIGN_URL", Ret.ConfToken) { ["value"] = 1 }.Update(true);
                     }
