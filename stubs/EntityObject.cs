@@ -58,12 +58,15 @@ namespace OBRIVIA.Objects
             {
                 query += " where [" + key + "] = $key";
                 parameters.Add(new KeyValuePair<string, object>("$key", what));
-                values[key] = what;
             }
             DataTable found = DataManager.Query(query, parameters);
             if (found.Rows.Count > 0)
             {
                 Load(found);
+            }
+            else if (Where == null)
+            {
+                values[key] = what;
             }
         }
 
