@@ -83,9 +83,8 @@ namespace OBRIVIA {
                 parameters.Add(StringTable.Text83(), token[StringTable.Text161()].ToString());
             }
             if (token.ContainsKey(StringTable.Text162())) {
-                // Expiry is counted from midnight today, not from now. For example, 3600 seconds
-                // is stored as 01:00 today, whatever time the token was fetched.
-                parameters.Add(StringTable.Text163(), DateTime.Today.AddSeconds(Convert.ToDouble(token[StringTable.Text162()])));
+                // Expiry is counted from now, when the token was fetched.
+                parameters.Add(StringTable.Text163(), DateTime.Now.AddSeconds(Convert.ToDouble(token[StringTable.Text162()])));
             }
             parameters.Add(StringTable.Text164(), DBNull.Value);
 

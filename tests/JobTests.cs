@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using OBRIVIA;
@@ -140,6 +141,16 @@ namespace Tests
         {
             Sql("insert into abhSignSetting (Company, [user]) values ('Invoices', 'demo')");
             Assert.Equal("0", Sign.AbhGetCredits(Record("Invoices", "1"), ref ret));
+        }
+
+        [Fact]
+        public void SaveUserToken_CountsTheExpiryFromNow()
+        {
+            // The token's procedure and parameters under the string-table stand-in's names, kept as a table.
+            Sql("create table Text165 (Text156, Text157, Text158, Text163, Text164)");
+            Token.saveUserToken("admin", "sign", new Dictionary<string, object> { { "Text152", "abc" }, { "Text162", 3600 } });
+            var expires = DateTime.Parse((string)Sql("select Text163 from Text165"));
+            Assert.InRange(expires, DateTime.Now.AddSeconds(3590), DateTime.Now.AddSeconds(3600));
         }
 
         [Fact]
