@@ -77,9 +77,14 @@ namespace OBRIVIA
                     impersonate.startImpersonation();
                 }
 
-                var base64 = ConvertToBase64(Entity.GetCrystalReportDocumentStream(ReportName,
-                                                                                   "",
-                                                                                   eReportModes.PDF));
+                string base64;
+
+                using (Stream report = Entity.GetCrystalReportDocumentStream(ReportName,
+                                                                            "",
+                                                                            eReportModes.PDF))
+                {
+                    base64 = ConvertToBase64(report);
+                }
 
                 EntityObject confAbhSignReport = new EntityObject("ConfAbhSignReport", "select * from ConfAbhSignReport where"
                                                                                      + " ReportName = '" + SqlLiteral(ReportName) + "' and [default] = 1", Ret.ConfToken);
@@ -244,19 +249,19 @@ namespace OBRIVIA
                 string api = (bool)confAbhSignReport["PublicRequest"] ? "" : ((object)confAbhSignReport["Report"]).ToString();
 
                 //Se prepara el request
-                string RequestString = "{\"Name\":\"" + Descrip + "\","
-                                       + "\"RawData\":\"" + Base64 + "\","
-                                       + "\"Company\":\"" + Company + "\","
-                                       + "\"Subject\":\"" + Subject + "\","
-                                       + "\"Body\":\"" + Body + "\","
-                                       + "\"SignerName\":\"" + SignerName + "\","
-                                       + "\"SignerPhone\":\"" + SignerPhone + "\","
-                                       + "\"SignerMail\":\"" + SignerMail + "\","
-                                       + "\"Templates\":\"" + api + "\","
-                                       + "\"IdRequestRef\":\"" + ((object)confAbhSignReport["IdRequestRef"]).ToString() + "\","
-                                       + "\"IdDocumentRef\":\"" + ((object)confAbhSignReport["IdDocumentRef"]).ToString() + "\","
-                                       + "\"Location\":\"" + ((object)confAbhSignReport["Location"]).ToString() + "\","
-                                       + "\"Reason\":\"" + ((object)confAbhSignReport["Reason"]).ToString() + "\"}";
+                string RequestString = "{\"Name\":" + JsonConvert.ToString(Descrip) + ","
+                                       + "\"RawData\":" + JsonConvert.ToString(Base64) + ","
+                                       + "\"Company\":" + JsonConvert.ToString(Company) + ","
+                                       + "\"Subject\":" + JsonConvert.ToString(Subject) + ","
+                                       + "\"Body\":" + JsonConvert.ToString(Body) + ","
+                                       + "\"SignerName\":" + JsonConvert.ToString(SignerName) + ","
+                                       + "\"SignerPhone\":" + JsonConvert.ToString(SignerPhone) + ","
+                                       + "\"SignerMail\":" + JsonConvert.ToString(SignerMail) + ","
+                                       + "\"Templates\":" + JsonConvert.ToString(api) + ","
+                                       + "\"IdRequestRef\":" + JsonConvert.ToString(((object)confAbhSignReport["IdRequestRef"]).ToString()) + ","
+                                       + "\"IdDocumentRef\":" + JsonConvert.ToString(((object)confAbhSignReport["IdDocumentRef"]).ToString()) + ","
+                                       + "\"Location\":" + JsonConvert.ToString(((object)confAbhSignReport["Location"]).ToString()) + ","
+                                       + "\"Reason\":" + JsonConvert.ToString(((object)confAbhSignReport["Reason"]).ToString()) + "}";
 
                 //Se envía la petición se recibe el respuesta
                 var client = new RestClient(urlServer + "/v1/users/customers/" + user + "/documents");
