@@ -93,7 +93,7 @@ namespace OBRIVIA
                                                                                + " and [default] = 1", Ret.ConfToken);
 
                 AbhSendSign(Entity, ReportName, Company, Subject, Body, SignerName, SignerPhone, SignerMail, base64, 
-                            ((object)confAbhSignReport["Descrip"]).ToString(), confAbhSignDoc, ref Ret);
+                            confAbhSignReport["Descrip"].ToString(), confAbhSignDoc, ref Ret);
 
                 return Ret.Success;
             }
@@ -129,7 +129,7 @@ namespace OBRIVIA
 
                 string base64;
 
-                using (FileStream fs = File.OpenRead(Ret.ConfToken.MapDocumentPath(((object)storedDoc["Path"]).ToString())))
+                using (FileStream fs = File.OpenRead(Ret.ConfToken.MapDocumentPath(storedDoc["Path"].ToString())))
                 {
                     base64 = ConvertToBase64(fs);
                 }
@@ -137,18 +137,18 @@ namespace OBRIVIA
                 EntityObject confAbhSignDoc;
 
                 if ((int)dataManager.GetValue("select count(1) from confAbhSignDoc where Entity = '" + Entity.Name + "'"
-                                            + " and Report = '" + SqlLiteral(((object)objDocument["EntityObject"]).ToString()) + "' and [default] = 1") == 0)
+                                            + " and Report = '" + SqlLiteral(objDocument["EntityObject"].ToString()) + "' and [default] = 1") == 0)
                 {
                     confAbhSignDoc = new EntityObject("ConfAbhSignDoc", "select * from confAbhSignDoc where Entity = '" + Entity.Name + "' and Report = '' and [default] = 1", Ret.ConfToken);
                 }
                 else
                 {
                     confAbhSignDoc = new EntityObject("ConfAbhSignDoc", "select * from confAbhSignDoc where Entity = '" + Entity.Name + "'"
-                                                                      + " and Report = '" + SqlLiteral(((object)objDocument["EntityObject"]).ToString()) + "' and [default] = 1", Ret.ConfToken);
+                                                                      + " and Report = '" + SqlLiteral(objDocument["EntityObject"].ToString()) + "' and [default] = 1", Ret.ConfToken);
                 }
                 
                 AbhSendSign(Entity, DocGuid, Company, Subject, Body, SignerName, SignerPhone, SignerMail, base64,
-                            ((object)objDocument["Descrip"]).ToString(), confAbhSignDoc, ref Ret);
+                            objDocument["Descrip"].ToString(), confAbhSignDoc, ref Ret);
 
                 return Ret.Success;
             }
@@ -182,7 +182,7 @@ namespace OBRIVIA
 
                 EntityObject entConfAbhSignAttachDocERP = new EntityObject("ConfAbhSignAttachDocERP", "select * from ConfAbhSignAttachDocERP where Entity = '" + Entity.Name + "' and [default] = 1", Ret.ConfToken);
                 DataTable htmlAttachments = new EntityObject("HTMLAttachments", StringTable.Text39() + SqlLiteral(DocId) + "' and " +
-                                                             ((object)entConfAbhSignAttachDocERP["Select"]).ToString() + " = '" + SqlLiteral(((object)Entity[((object)entConfAbhSignAttachDocERP["Item"]).ToString()]).ToString()) + "' and [default] = 1", Ret.ConfToken).GetDataView("1=1", 0, 5000);
+                                                             entConfAbhSignAttachDocERP["Select"].ToString() + " = '" + SqlLiteral(Entity[entConfAbhSignAttachDocERP["Item"].ToString()].ToString()) + "' and [default] = 1", Ret.ConfToken).GetDataView("1=1", 0, 5000);
 
                 string base64;
 
@@ -243,10 +243,10 @@ namespace OBRIVIA
 
                 EntityObject abhSignSetting = new EntityObject("abhSignSetting", "select * from abhSignSetting where Company = '" + Entity.Name + "'", Ret.ConfToken);
 
-                string urlServer = ((object)abhSignSetting["URLServer"]).ToString();
+                string urlServer = abhSignSetting["URLServer"].ToString();
                 string urlAbh = Config.AppSettings["ABH_SIGN_URL"].Value;
-                string user = ((object)abhSignSetting["user"]).ToString();
-                string api = (bool)confAbhSignReport["PublicRequest"] ? "" : ((object)confAbhSignReport["Report"]).ToString();
+                string user = abhSignSetting["user"].ToString();
+                string api = (bool)confAbhSignReport["PublicRequest"] ? "" : confAbhSignReport["Report"].ToString();
 
                 //Se prepara el request
                 string RequestString = "{\"Name\":" + JsonConvert.ToString(Descrip) + ","
@@ -258,15 +258,15 @@ namespace OBRIVIA
                                        + "\"SignerPhone\":" + JsonConvert.ToString(SignerPhone) + ","
                                        + "\"SignerMail\":" + JsonConvert.ToString(SignerMail) + ","
                                        + "\"Templates\":" + JsonConvert.ToString(api) + ","
-                                       + "\"IdRequestRef\":" + JsonConvert.ToString(((object)confAbhSignReport["IdRequestRef"]).ToString()) + ","
-                                       + "\"IdDocumentRef\":" + JsonConvert.ToString(((object)confAbhSignReport["IdDocumentRef"]).ToString()) + ","
-                                       + "\"Location\":" + JsonConvert.ToString(((object)confAbhSignReport["Location"]).ToString()) + ","
-                                       + "\"Reason\":" + JsonConvert.ToString(((object)confAbhSignReport["Reason"]).ToString()) + "}";
+                                       + "\"IdRequestRef\":" + JsonConvert.ToString(confAbhSignReport["IdRequestRef"].ToString()) + ","
+                                       + "\"IdDocumentRef\":" + JsonConvert.ToString(confAbhSignReport["IdDocumentRef"].ToString()) + ","
+                                       + "\"Location\":" + JsonConvert.ToString(confAbhSignReport["Location"].ToString()) + ","
+                                       + "\"Reason\":" + JsonConvert.ToString(confAbhSignReport["Reason"].ToString()) + "}";
 
                 //Se envía la petición se recibe el respuesta
                 var client = new RestClient(urlServer + "/v1/users/customers/" + user + "/documents");
                 client.RemoteCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
-                var token = Token.getAdminToken(urlAbh, user, ((object)abhSignSetting["id"]).ToString(), ((object)abhSignSetting["key"]).ToString(), ((object)abhSignSetting["password"]).ToString());
+                var token = Token.getAdminToken(urlAbh, user, abhSignSetting["id"].ToString(), abhSignSetting["key"].ToString(), abhSignSetting["password"].ToString());
                 var request = new RestRequest(Method.POST);
                 request.AddHeader("Authorization", "Bearer " + token);
                 request.RequestFormat = DataFormat.Json;
@@ -290,15 +290,15 @@ namespace OBRIVIA
                     EntityObject entConfAbhSignAttachDocERP = new EntityObject("ConfAbhSignAttachDocERP", "select * from ConfAbhSignAttachDocERP where Entity = '" + Entity.Name + "' and [default] = 1", Ret.ConfToken);
 
                     BaseCollection parameters = new BaseCollection();
-                    parameters.Add("id", (string)documentCallback["Id"]);
-                    parameters.Add("description", ((object)confAbhSignReport["description"]).ToString());
+                    parameters.Add("id", documentCallback["Id"]);
+                    parameters.Add("description", confAbhSignReport["description"].ToString());
                     parameters.Add("plugin", Entity.Name);
-                    parameters.Add("uidRecord", ((object)Entity[((object)entConfAbhSignAttachDocERP["Item"]).ToString()]).ToString());
+                    parameters.Add("uidRecord", Entity[entConfAbhSignAttachDocERP["Item"].ToString()].ToString());
                     parameters.Add("objWhere", Entity.Where);
-                    parameters.Add("status", (string)documentCallback["Status"]);
+                    parameters.Add("status", documentCallback["Status"]);
                     parameters.Add("Report", Name);
                     parameters.Add("Doc", confAbhSignReport["Doc"]);
-                    parameters.Add("StatusNum", (string)documentCallback["StatusNum"]);
+                    parameters.Add("StatusNum", documentCallback["StatusNum"]);
 
                     if (!dataManager.ExecuteStored("AbhSignInsert", parameters))
                         throw dataManager.LastException;
@@ -347,14 +347,14 @@ namespace OBRIVIA
                             //Se ubica la configuración de ABH Sign para la consulta a la documento firmado
                             EntityObject varAbhSignSetting = new EntityObject("abhSignSetting", "select * from abhSignSetting where Company = '" + dr["Plugin"].ToString() + "'", Ret.ConfToken);
 
-                            string urlServer = ((object)varAbhSignSetting["URLServer"]).ToString();
+                            string urlServer = varAbhSignSetting["URLServer"].ToString();
                             string urlAbh = Config.AppSettings["ABH_SIGN_URL"].Value;
-                            string user = ((object)varAbhSignSetting["user"]).ToString();
+                            string user = varAbhSignSetting["user"].ToString();
 
                             //Se envía la petición se recibe el respuesta
                             var client = new RestClient(urlServer + "/v1/users/customers/" + user + "/documents/" + dr["uidAbhSign"].ToString());
                             client.RemoteCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
-                            var token = Token.getAdminToken(urlAbh, user, ((object)varAbhSignSetting["id"]).ToString(), ((object)varAbhSignSetting["key"]).ToString(), ((object)varAbhSignSetting["password"]).ToString());
+                            var token = Token.getAdminToken(urlAbh, user, varAbhSignSetting["id"].ToString(), varAbhSignSetting["key"].ToString(), varAbhSignSetting["password"].ToString());
                             var request = new RestRequest(Method.GET);
                             request.AddHeader("Authorization", "Bearer " + token);
                             IRestResponse response = client.Execute(request);
@@ -411,9 +411,9 @@ namespace OBRIVIA
                                                     break;
                                             }
 
-                                            if (!Util.IsBlank(((object)EntityProcess["Process"]).ToString()))
+                                            if (!Util.IsBlank(EntityProcess["Process"].ToString()))
                                             {
-                                                var processManager = new ProcessManager(((object)EntityProcess["Process"]).ToString(), Ret.ConfToken);
+                                                var processManager = new ProcessManager(EntityProcess["Process"].ToString(), Ret.ConfToken);
                                                 var adparameters = new KeyValuePairs[] { new KeyValuePairs("DocGuid", documentMap.docGuid) };
                                                 var PRhelper = processManager.run(entity, ref adparameters, true);
 
@@ -462,12 +462,12 @@ namespace OBRIVIA
             {
                 EntityObject varAbhSignSetting = new EntityObject("abhSignSetting", "select * from abhSignSetting where Company = '" + Entity.Name + "'", Ret.ConfToken);
 
-                string urlServer = ((object)varAbhSignSetting["URLServer"]).ToString();
+                string urlServer = varAbhSignSetting["URLServer"].ToString();
                 string urlAbh = Config.AppSettings["ABH_SIGN_URL"].Value;
-                string user = ((object)varAbhSignSetting["user"]).ToString();
+                string user = varAbhSignSetting["user"].ToString();
 
-                string id = ((object)varAbhSignSetting["id"]).ToString();
-                string key = ((object)varAbhSignSetting["key"]).ToString();
+                string id = varAbhSignSetting["id"].ToString();
+                string key = varAbhSignSetting["key"].ToString();
 
                 if (Util.IsBlank(user) || Util.IsBlank(id) || Util.IsBlank(key))
                 {
@@ -477,7 +477,7 @@ namespace OBRIVIA
                 //Se envía la petición se recibe el respuesta
                 var client = new RestClient(urlServer + "/v1/users/customers/" + user + "/credits");
                 client.RemoteCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
-                var token = Token.getAdminToken(urlAbh, user, id, key, ((object)varAbhSignSetting["password"]).ToString());
+                var token = Token.getAdminToken(urlAbh, user, id, key, varAbhSignSetting["password"].ToString());
                 var request = new RestRequest(Method.GET);
                 request.AddHeader("Authorization", "Bearer " + token);
                 request.RequestFormat = DataFormat.Json;
@@ -491,7 +491,7 @@ namespace OBRIVIA
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     var creditCallback = JsonConvert.DeserializeObject<Dictionary<string, string>>(response.Content);
-                    return (string)creditCallback["Credit"];
+                    return creditCallback["Credit"];
                 }
                 else if (response.StatusCode == HttpStatusCode.Unauthorized)
                 {
@@ -556,7 +556,7 @@ namespace OBRIVIA
 
                     if (!entConfAbhSignAttachDocERP.IsNew)
                     {
-                        var Data = ((object)aSender.Entity[((object)entConfAbhSignAttachDocERP["Item"]).ToString()]).ToString();
+                        var Data = aSender.Entity[entConfAbhSignAttachDocERP["Item"].ToString()].ToString();
                         var actionDesign = new ProcessManager.FormAction();
                         actionDesign.PropertyName = "cmbDocsGuid";
                         actionDesign.changeSQL = true;
@@ -596,7 +596,7 @@ namespace OBRIVIA
 
                     if (!entConfAbhSignAttachDocERP.IsNew)
                     {
-                        var Data = ((object)aSender.Entity[((object)entConfAbhSignAttachDocERP["Item"]).ToString()]).ToString();
+                        var Data = aSender.Entity[entConfAbhSignAttachDocERP["Item"].ToString()].ToString();
                         var actionDesign = new ProcessManager.FormAction();
                         actionDesign.PropertyName = "CmbDocId";
                         actionDesign.changeSQL = true;
