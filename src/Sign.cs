@@ -246,7 +246,7 @@ namespace OBRIVIA
                 string urlServer = abhSignSetting["URLServer"].ToString();
                 string urlAbh = Config.AppSettings["ABH_SIGN_URL"].Value;
                 string user = abhSignSetting["user"].ToString();
-                string api = (bool)confAbhSignReport["PublicRequest"] ? "" : confAbhSignReport["Report"].ToString();
+                string templates = (bool)confAbhSignReport["PublicRequest"] ? "" : confAbhSignReport["Report"].ToString();
 
                 //Se prepara el request
                 string RequestString = "{\"Name\":" + JsonConvert.ToString(Descrip) + ","
@@ -257,7 +257,7 @@ namespace OBRIVIA
                                        + "\"SignerName\":" + JsonConvert.ToString(SignerName) + ","
                                        + "\"SignerPhone\":" + JsonConvert.ToString(SignerPhone) + ","
                                        + "\"SignerMail\":" + JsonConvert.ToString(SignerMail) + ","
-                                       + "\"Templates\":" + JsonConvert.ToString(api) + ","
+                                       + "\"Templates\":" + JsonConvert.ToString(templates) + ","
                                        + "\"IdRequestRef\":" + JsonConvert.ToString(confAbhSignReport["IdRequestRef"].ToString()) + ","
                                        + "\"IdDocumentRef\":" + JsonConvert.ToString(confAbhSignReport["IdDocumentRef"].ToString()) + ","
                                        + "\"Location\":" + JsonConvert.ToString(confAbhSignReport["Location"].ToString()) + ","
@@ -345,16 +345,16 @@ namespace OBRIVIA
                         foreach (DataRow dr in dt.Rows)
                         {
                             //Se ubica la configuración de ABH Sign para la consulta a la documento firmado
-                            EntityObject varAbhSignSetting = new EntityObject("abhSignSetting", "select * from abhSignSetting where Company = '" + dr["Plugin"].ToString() + "'", Ret.ConfToken);
+                            EntityObject abhSignSetting = new EntityObject("abhSignSetting", "select * from abhSignSetting where Company = '" + dr["Plugin"].ToString() + "'", Ret.ConfToken);
 
-                            string urlServer = varAbhSignSetting["URLServer"].ToString();
+                            string urlServer = abhSignSetting["URLServer"].ToString();
                             string urlAbh = Config.AppSettings["ABH_SIGN_URL"].Value;
-                            string user = varAbhSignSetting["user"].ToString();
+                            string user = abhSignSetting["user"].ToString();
 
                             //Se envía la petición se recibe el respuesta
                             var client = new RestClient(urlServer + "/v1/users/customers/" + user + "/documents/" + dr["uidAbhSign"].ToString());
                             client.RemoteCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
-                            var token = Token.getAdminToken(urlAbh, user, varAbhSignSetting["id"].ToString(), varAbhSignSetting["key"].ToString(), varAbhSignSetting["password"].ToString());
+                            var token = Token.getAdminToken(urlAbh, user, abhSignSetting["id"].ToString(), abhSignSetting["key"].ToString(), abhSignSetting["password"].ToString());
                             var request = new RestRequest(Method.GET);
                             request.AddHeader("Authorization", "Bearer " + token);
                             IRestResponse response = client.Execute(request);
@@ -460,14 +460,14 @@ namespace OBRIVIA
         {
             try
             {
-                EntityObject varAbhSignSetting = new EntityObject("abhSignSetting", "select * from abhSignSetting where Company = '" + Entity.Name + "'", Ret.ConfToken);
+                EntityObject abhSignSetting = new EntityObject("abhSignSetting", "select * from abhSignSetting where Company = '" + Entity.Name + "'", Ret.ConfToken);
 
-                string urlServer = varAbhSignSetting["URLServer"].ToString();
+                string urlServer = abhSignSetting["URLServer"].ToString();
                 string urlAbh = Config.AppSettings["ABH_SIGN_URL"].Value;
-                string user = varAbhSignSetting["user"].ToString();
+                string user = abhSignSetting["user"].ToString();
 
-                string id = varAbhSignSetting["id"].ToString();
-                string key = varAbhSignSetting["key"].ToString();
+                string id = abhSignSetting["id"].ToString();
+                string key = abhSignSetting["key"].ToString();
 
                 if (Util.IsBlank(user) || Util.IsBlank(id) || Util.IsBlank(key))
                 {
@@ -477,7 +477,7 @@ namespace OBRIVIA
                 //Se envía la petición se recibe el respuesta
                 var client = new RestClient(urlServer + "/v1/users/customers/" + user + "/credits");
                 client.RemoteCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
-                var token = Token.getAdminToken(urlAbh, user, id, key, varAbhSignSetting["password"].ToString());
+                var token = Token.getAdminToken(urlAbh, user, id, key, abhSignSetting["password"].ToString());
                 var request = new RestRequest(Method.GET);
                 request.AddHeader("Authorization", "Bearer " + token);
                 request.RequestFormat = DataFormat.Json;

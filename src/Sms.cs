@@ -20,7 +20,7 @@ namespace OBRIVIA {
             try {
                 EntityObject settings= new EntityObject(StringTable.Text138(), StringTable.Text139(), Ret.ConfToken);
                 string baseUrl = settings[StringTable.Text55()].ToString();
-                string Sep = Config.AppSettings[StringTable.Text56()].Value;
+                string tokenBaseUrl = Config.AppSettings[StringTable.Text56()].Value;
                 string tenant = settings[StringTable.Text57()].ToString();
 
                 // Phone and text are JSON-escaped so quotes or backslashes in them cannot break
@@ -31,9 +31,9 @@ namespace OBRIVIA {
                 // Only certificates with no SSL policy errors are accepted.
                 client.RemoteCertificateValidationCallback = (o, certificate, chain, errors) => errors == SslPolicyErrors.None;
 
-                // The token endpoint base comes from application config (Sep), not from the tenant
+                // The token endpoint base comes from application config (tokenBaseUrl), not from the tenant
                 // settings' base URL.
-                string bearer_token = Token.getAdminToken(Sep, tenant, settings[StringTable.Text81()].ToString(), settings[StringTable.Text82()].ToString(), settings[StringTable.Text83()].ToString());
+                string bearer_token = Token.getAdminToken(tokenBaseUrl, tenant, settings[StringTable.Text81()].ToString(), settings[StringTable.Text82()].ToString(), settings[StringTable.Text83()].ToString());
 
                 var request = new RestRequest(Method.POST);
                 request.AddHeader(StringTable.Text84(), StringTable.Text85() + bearer_token);
